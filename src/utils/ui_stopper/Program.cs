@@ -155,9 +155,15 @@ namespace StopUIClients {
 
             foreach (var pro in pr) {
 
-                if (IsClientProcess(pro)) {
+                try {
+                    if (IsClientProcess(pro)) {
 
-                    pro.Kill();
+                        pro.Kill();
+
+                    }
+                } catch (System.ComponentModel.Win32Exception) {
+
+                } catch (InvalidOperationException) {
 
                 }
             }
