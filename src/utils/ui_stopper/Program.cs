@@ -53,7 +53,7 @@ namespace StopUIClients {
             if (!accessRuleSet) {
 
                 Console.WriteLine("Giving up, no access ruile can be assigned to the event");
-                Environment.Exit(unchecked((int)-1));
+                Environment.Exit(-1);
 
             }
 
@@ -113,7 +113,7 @@ namespace StopUIClients {
             if (events == null) {
 
                 Console.WriteLine("Giving up, the event cannot be opened or created");
-                Environment.Exit(unchecked((int)-1));
+                Environment.Exit(-1);
 
             }
 
