@@ -150,10 +150,7 @@ namespace StopUIClients {
                 Thread.Sleep(TimeSpan.FromSeconds(1));
             }
 
-            Process[] pr = Process.GetProcesses();
-
-
-            foreach (var pro in pr) {
+            foreach (var pro in Process.GetProcesses()) {
 
                 try {
                     if (IsClientProcess(pro)) {
