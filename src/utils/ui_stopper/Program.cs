@@ -10,9 +10,9 @@ namespace StopUIClients {
 
         const String eventName = "safeQClientWindowsStopEvent";
 
-        static EventWaitHandle CreateGlobalEvent(string paramName) {
-            EventWaitHandle events = null;
-            String eventFullName = "Global\\" + paramName;
+        static EventWaitHandle CreateGlobalEvent(string name) {
+            EventWaitHandle ev = null;
+            String eventFullName = "Global\\" + name;
 
             EventWaitHandleAccessRule EveryoneEWHSync = new EventWaitHandleAccessRule(
                         new SecurityIdentifier(WellKnownSidType.WorldSid, null),
@@ -64,7 +64,7 @@ namespace StopUIClients {
 
                 try {
 
-                    events = new EventWaitHandle(false, EventResetMode.ManualReset, eventFullName, out doesNotExist, eventWaitrights);
+                    ev = new EventWaitHandle(false, EventResetMode.ManualReset, eventFullName, out doesNotExist, eventWaitrights);
 
 
                 } catch (System.UnauthorizedAccessException) {
@@ -75,14 +75,14 @@ namespace StopUIClients {
 
                 }
 
-                if (events == null) {
+                if (ev == null) {
 
                     Console.WriteLine("Unable to open event with full access, trying to open event for synchronization only");
 
                     try {
 
 
-                        events = EventWaitHandle.OpenExisting(eventFullName, EventWaitHandleRights.Synchronize);
+                        ev = EventWaitHandle.OpenExisting(eventFullName, EventWaitHandleRights.Synchronize);
 
                     } catch (WaitHandleCannotBeOpenedException) {
 
@@ -92,14 +92,14 @@ namespace StopUIClients {
 
                     }
 
-                    if (events == null) {
+                    if (ev == null) {
 
                         Console.WriteLine("The event cannot be opened for synchronization because does not exist, trying again...");
                     }
                 }
 
 
-                if (events != null) {
+                if (ev != null) {
 
                     break;
                 }
@@ -110,7 +110,7 @@ namespace StopUIClients {
             }
 
 
-            if (events == null) {
+            if (ev == null) {
 
                 Console.WriteLine("Giving up, the event cannot be opened or created");
                 Environment.Exit(-1);
@@ -119,7 +119,7 @@ namespace StopUIClients {
 
 
 
-            return events;
+            return ev;
         }
         static bool IsClientProcess(Process pr) {
 
